@@ -42,6 +42,7 @@ namespace CalbeNor.Tools.ConnectionGenerator.Tests
                 foreach (var app in new[] { "GH_APP", "API_LOCAL_X", "API_CENTRAL_Y", "SERVICE_DISCOVERY" })
                     rows.Add(Row(app, company));
             rows.Add(Row("GH_FA", "C3"));
+            rows[5].Password = "p\"&<w"; // API_LOCAL_X of C2
             var sd = Discovery("all");
 
             Assert.Equal("", ConnectionGenerator.GenerateConnection(rows, sd, configs));
@@ -52,6 +53,7 @@ namespace CalbeNor.Tools.ConnectionGenerator.Tests
             var entries = Entries(sd);
             Assert.Equal(expected.OrderBy(n => n), entries.Keys.OrderBy(n => n));
             Assert.Equal("Data Source=DB_C1; User Id=APP; Password=pw", entries["LOGDB_C1"]);
+            Assert.Equal("Data Source=DB_C2; User Id=APP; Password=p\"&<w", entries["API_LOCAL_C2"]);
         }
 
         [Fact]
@@ -92,6 +94,7 @@ namespace CalbeNor.Tools.ConnectionGenerator.Tests
         public void WritesOneServiceDiscoveryFilePerApp()
         {
             var rows = new List<ConnectionIdentifier> { Row("GH_APP", "C1"), Row("GH_APP", "C2", tenant: "T2"), Row("SERVICE_DISCOVERY", "C1") };
+            rows[1].Password = "p\"\\w";
             var sd = Discovery("all");
             Assert.Equal("", ConnectionGenerator.GenerateConnection(rows, sd, configs));
 
@@ -100,6 +103,7 @@ namespace CalbeNor.Tools.ConnectionGenerator.Tests
             var services = JArray.Parse(File.ReadAllText(Path.Combine(installerConfigs, "GH_APP.config")));
             Assert.Equal(new[] { "C1", "C2" }, services.Select(s => (string)s["Company"]));
             Assert.Equal(new[] { "DEFAULT", "T2" }, services.Select(s => (string)s["Tenant"]));
+            Assert.Equal("p\"\\w", (string)services[1]["Password"]);
             Assert.All(services, s => Assert.Equal(configs, s["Configs"].ToObject<Dictionary<string, string>>()));
 
             var off = Discovery("off", generate: false);

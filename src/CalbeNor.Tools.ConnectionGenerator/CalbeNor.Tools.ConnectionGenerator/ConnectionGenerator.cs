@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -151,25 +152,25 @@ namespace CalbeNor.Tools.ConnectionGenerator
 
                     if (connIdentifier.IdApp.StartsWith("API_LOCAL"))
                     {
-                        connectionStrings.AppendFormat(xmpTag, "API_LOCAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser);
+                        connectionStrings.AppendFormat(xmpTag, XmlEscape("API_LOCAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
                     else if (connIdentifier.IdApp.StartsWith("API_CENTRAL"))
                     {
-                        connectionStrings.AppendFormat(xmpTag, "API_CENTRAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser);
+                        connectionStrings.AppendFormat(xmpTag, XmlEscape("API_CENTRAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
                     else if (connIdentifier.IdApp.ToUpper() == "SERVICE_DISCOVERY")
                     {
-                        connectionStrings.AppendFormat(xmpTag, connIdentifier.IdApp + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser);
+                        connectionStrings.AppendFormat(xmpTag, XmlEscape(connIdentifier.IdApp + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
                     else
                     {
-                        connectionStrings.AppendFormat(xmpTag, connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser);
+                        connectionStrings.AppendFormat(xmpTag, XmlEscape(connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
 
                     if (!adHocConnectionCompanyList.Contains(connIdentifier.Company) && connIdentifier.IdApp.ToUpper() != "GH_FA")
                     {
                         adHocConnectionStringList.Append(Environment.NewLine);
-                        adHocConnectionStringList.AppendFormat(xmpTag, LOGDB + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser);
+                        adHocConnectionStringList.AppendFormat(xmpTag, XmlEscape(LOGDB + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
 
                         adHocConnectionCompanyList.Add(connIdentifier.Company);
                     }
@@ -204,7 +205,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
                                 }
                             }
 
-                            connectionStrings.AppendFormat(xmpTag, idApp + "_DEFAULT", connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Server, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).User, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Password, matchProxyStr, proxyUser);
+                            connectionStrings.AppendFormat(xmpTag, XmlEscape(idApp + "_DEFAULT", connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Server, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).User, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Password, matchProxyStr, proxyUser));
                         }
                     }
                 }
@@ -243,19 +244,19 @@ namespace CalbeNor.Tools.ConnectionGenerator
                             {
                                 dicWithSameServiceDirectory.Add(connId.IdApp, string.Format(json, new object[]
                                 {
-                                connId.IdApp,
-                                connId.Server,
-                                connId.Company,
-                                connId.User,
-                                connId.Password,
-                                !string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT",
+                                JsonEscape(connId.IdApp),
+                                JsonEscape(connId.Server),
+                                JsonEscape(connId.Company),
+                                JsonEscape(connId.User),
+                                JsonEscape(connId.Password),
+                                JsonEscape(!string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT"),
                                 oaDate,
                                 Newtonsoft.Json.JsonConvert.SerializeObject(installConfigs)
                                 }));
                             }
                             else
                             {
-                                dicWithSameServiceDirectory[connId.IdApp] += "," + string.Format(json, connId.IdApp, connId.Server, connId.Company, connId.User, connId.Password, !string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT", oaDate, Newtonsoft.Json.JsonConvert.SerializeObject(installConfigs));
+                                dicWithSameServiceDirectory[connId.IdApp] += "," + string.Format(json, JsonEscape(connId.IdApp), JsonEscape(connId.Server), JsonEscape(connId.Company), JsonEscape(connId.User), JsonEscape(connId.Password), JsonEscape(!string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT"), oaDate, Newtonsoft.Json.JsonConvert.SerializeObject(installConfigs));
                             }
                         }
                     }
@@ -269,6 +270,17 @@ namespace CalbeNor.Tools.ConnectionGenerator
             {
                 throw ex;
             }
+        }
+
+        private static object[] XmlEscape(params object[] values)
+        {
+            return values.Select(value => (object)SecurityElement.Escape(Convert.ToString(value))).ToArray();
+        }
+
+        private static string JsonEscape(string value)
+        {
+            string quoted = JsonConvert.ToString(value ?? string.Empty);
+            return quoted.Substring(1, quoted.Length - 2);
         }
     }
 }
