@@ -112,9 +112,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
                 }
 
                 string proxyUser;
-                string user;
                 string xmpTag;
-                string adHocConnectionString;
 
                 StringBuilder connectionStrings = new StringBuilder(xmlStart);
 
