@@ -112,7 +112,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
                 }
 
                 string proxyUser;
-                string xmpTag;
+                string xmlTag;
 
                 StringBuilder connectionStrings = new StringBuilder(xmlStart);
 
@@ -130,7 +130,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
 
                     if (!matchProxyStr.Success)
                     {
-                        xmpTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
+                        xmlTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
                     }
                     else
                     {
@@ -138,11 +138,11 @@ namespace CalbeNor.Tools.ConnectionGenerator
                         {
                             string[] splitUser = connIdentifier.User.Split('[');
                             proxyUser = splitUser[0];
-                            xmpTag = xmlAddStart + connStringWithProxy + xmlTagEnd;
+                            xmlTag = xmlAddStart + connStringWithProxy + xmlTagEnd;
                         }
                         else
                         {
-                            xmpTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
+                            xmlTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
                         }
                     }
 
@@ -150,25 +150,25 @@ namespace CalbeNor.Tools.ConnectionGenerator
 
                     if (connIdentifier.IdApp.StartsWith("API_LOCAL"))
                     {
-                        connectionStrings.AppendFormat(xmpTag, XmlEscape("API_LOCAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
+                        connectionStrings.AppendFormat(xmlTag, XmlEscape("API_LOCAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
                     else if (connIdentifier.IdApp.StartsWith("API_CENTRAL"))
                     {
-                        connectionStrings.AppendFormat(xmpTag, XmlEscape("API_CENTRAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
+                        connectionStrings.AppendFormat(xmlTag, XmlEscape("API_CENTRAL_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
                     else if (connIdentifier.IdApp.ToUpper() == "SERVICE_DISCOVERY")
                     {
-                        connectionStrings.AppendFormat(xmpTag, XmlEscape(connIdentifier.IdApp + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
+                        connectionStrings.AppendFormat(xmlTag, XmlEscape(connIdentifier.IdApp + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
                     else
                     {
-                        connectionStrings.AppendFormat(xmpTag, XmlEscape(connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
+                        connectionStrings.AppendFormat(xmlTag, XmlEscape(connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
                     }
 
                     if (!adHocConnectionCompanyList.Contains(connIdentifier.Company) && connIdentifier.IdApp.ToUpper() != "GH_FA")
                     {
                         adHocConnectionStringList.Append(Environment.NewLine);
-                        adHocConnectionStringList.AppendFormat(xmpTag, XmlEscape(LOGDB + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
+                        adHocConnectionStringList.AppendFormat(xmlTag, XmlEscape(LOGDB + "_" + connIdentifier.Company, connIdentifier.Server, connIdentifier.User, connIdentifier.Password, matchProxyStr, proxyUser));
 
                         adHocConnectionCompanyList.Add(connIdentifier.Company);
                     }
@@ -187,7 +187,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
 
                             if (!matchProxyStr.Success)
                             {
-                                xmpTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
+                                xmlTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
                             }
                             else
                             {
@@ -195,15 +195,15 @@ namespace CalbeNor.Tools.ConnectionGenerator
                                 {
                                     string[] splitUser = connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).User.Split('[');
                                     proxyUser = splitUser[0];
-                                    xmpTag = xmlAddStart + connStringWithProxy + xmlTagEnd;
+                                    xmlTag = xmlAddStart + connStringWithProxy + xmlTagEnd;
                                 }
                                 else
                                 {
-                                    xmpTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
+                                    xmlTag = xmlAddStart + connStringWithoutProxy + xmlTagEnd;
                                 }
                             }
 
-                            connectionStrings.AppendFormat(xmpTag, XmlEscape(idApp + "_DEFAULT", connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Server, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).User, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Password, matchProxyStr, proxyUser));
+                            connectionStrings.AppendFormat(xmlTag, XmlEscape(idApp + "_DEFAULT", connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Server, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).User, connectionIdentifierList.First(x => x.IdApp.Equals(idApp)).Password, matchProxyStr, proxyUser));
                         }
                     }
                 }
