@@ -225,9 +225,9 @@ namespace CalbeNor.Tools.ConnectionGenerator
         private static void CreateServiceDiscoveryData(List<ConnectionIdentifier> connectionIdentifierList, ServiceDiscoveryIdentifier sdIdentifier, Dictionary<string, string> installConfigs)
         {
             decimal oaDate = Convert.ToDecimal(DateTime.UtcNow.ToOADate());
-            string xmlStart = "[";
+            string jsonStart = "[";
             string json = "{{\"Descriptor\":\"{0}\", \"Server\":\"{1}\", \"Company\":\"{2}\", \"User\":\"{3}\", \"Password\":\"{4}\", \"Tenant\":\"{5}\", \"Version\":\"{6}\", \"Configs\": {7} }}";
-            string xmlEnd = "]";
+            string jsonEnd = "]";
             try
             {
                 var connIdentifiersAndOrders = connectionIdentifierList.OrderBy(connId => connId.IdApp);
@@ -261,7 +261,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
                 }
                 foreach (string item in dicWithSameServiceDirectory.Keys)
                 {
-                    Utils.WriteConfigFile(Path.Combine(sdIdentifier.ServiceDiscoveryPath, "InstallerConfigs"), item + ".config", xmlStart + Environment.NewLine + dicWithSameServiceDirectory[item] + Environment.NewLine + xmlEnd);
+                    Utils.WriteConfigFile(Path.Combine(sdIdentifier.ServiceDiscoveryPath, "InstallerConfigs"), item + ".config", jsonStart + Environment.NewLine + dicWithSameServiceDirectory[item] + Environment.NewLine + jsonEnd);
                 }
             }
             catch (Exception ex)
