@@ -240,8 +240,7 @@ namespace CalbeNor.Tools.ConnectionGenerator
                         {
                             if (!dicWithSameServiceDirectory.ContainsKey(connId.IdApp))
                             {
-                                dicWithSameServiceDirectory.Add(connId.IdApp, string.Format(json, new object[]
-                                {
+                                dicWithSameServiceDirectory.Add(connId.IdApp, string.Format(json,
                                 JsonEscape(connId.IdApp),
                                 JsonEscape(connId.Server),
                                 JsonEscape(connId.Company),
@@ -249,12 +248,11 @@ namespace CalbeNor.Tools.ConnectionGenerator
                                 JsonEscape(connId.Password),
                                 JsonEscape(!string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT"),
                                 oaDate,
-                                Newtonsoft.Json.JsonConvert.SerializeObject(installConfigs)
-                                }));
+                                JsonConvert.SerializeObject(installConfigs)));
                             }
                             else
                             {
-                                dicWithSameServiceDirectory[connId.IdApp] += "," + string.Format(json, JsonEscape(connId.IdApp), JsonEscape(connId.Server), JsonEscape(connId.Company), JsonEscape(connId.User), JsonEscape(connId.Password), JsonEscape(!string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT"), oaDate, Newtonsoft.Json.JsonConvert.SerializeObject(installConfigs));
+                                dicWithSameServiceDirectory[connId.IdApp] += "," + string.Format(json, JsonEscape(connId.IdApp), JsonEscape(connId.Server), JsonEscape(connId.Company), JsonEscape(connId.User), JsonEscape(connId.Password), JsonEscape(!string.IsNullOrEmpty(connId.Tenant) ? connId.Tenant : "DEFAULT"), oaDate, JsonConvert.SerializeObject(installConfigs));
                             }
                         }
                     }
